@@ -35,14 +35,13 @@ namespace BulkCopyToSqlServer
         {
             int intIndex = 0;
             List<Person> lstData = new List<Person>();
-            // Splits on LF only, so a CRLF file leaves a trailing carriage return on the last
-            // field of each line.
-            string[] lstPerson = strBuffer.Split(new string[] { "\n" }, StringSplitOptions.None);
+            // Splits on CRLF or LF, so no carriage return stays on the last field of a line.
+            string[] lstPerson = strBuffer.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
             foreach (var item in lstPerson)
             {
-                // Skips empty lines, such as the one produced by a trailing newline; a line of
-                // only spaces still becomes a Person.
-                if (!String.IsNullOrEmpty(item))
+                // Skips empty lines, such as the one produced by a trailing newline, and lines of
+                // only spaces.
+                if (!String.IsNullOrWhiteSpace(item))
                 {
                     string[] lstWords = item.Split(',');
                     Person person = new Person();
