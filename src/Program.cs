@@ -74,7 +74,7 @@ namespace BulkCopyToSqlServer
                                 DateTime dtDate = new DateTime();
                                 // The parse result is ignored, so a date not in dd/MM/yyyy
                                 // silently becomes DateTime.MinValue.
-                                DateTime.TryParseExact(lstWords[intIndex], "dd/MM/yyyy", null, DateTimeStyles.None, out dtDate);
+                                DateTime.TryParseExact(lstWords[intIndex], "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out dtDate);
                                 person.Date = dtDate;
                                 break;
                             case 6:

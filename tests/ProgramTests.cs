@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Reflection;
@@ -68,6 +69,10 @@ namespace BulkCopyToSqlServer.Tests
         public void DateNotInDayMonthYearBecomesMinValue()
         {
             Assert.Equal(DateTime.MinValue, Parse("Ana,Lopez,True,Chile,34,1990-03-15,A1")[0].Date);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try { Assert.Equal(new DateTime(1990, 3, 15), Parse("Ana,Lopez,True,Chile,34,15/03/1990,A1")[0].Date); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]
