@@ -36,8 +36,8 @@ namespace BulkCopyToSqlServer
             int intIndex = 0;
             List<Person> lstData = new List<Person>();
             // Splits on CRLF or LF, so no carriage return stays on the last field of a line.
-            string[] lstPerson = strBuffer.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
-            foreach (var item in lstPerson)
+            string[] lstLines = strBuffer.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
+            foreach (var item in lstLines)
             {
                 // Skips empty lines, such as the one produced by a trailing newline, and lines of
                 // only spaces.
