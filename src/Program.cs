@@ -92,7 +92,7 @@ namespace BulkCopyToSqlServer
         }
 
         /// <summary>
-        /// Insert the fata in the person table
+        /// Insert the data in the person table
         /// </summary>
         /// <param name="lst"></param>
         /// <param name="strConnection"></param>
