@@ -23,7 +23,7 @@ namespace BulkCopyToSqlServer
             strBufferData = File.ReadAllText(strPath);
             lstPerson = ParseData(strBufferData);
             intNumRows = InsertPersonData(lstPerson, strConnection);
-            Console.Write("La cantidad de datos insertados es: " + intNumRows.ToString());
+            Console.Write("La cantidad de datos insertados es: " + intNumRows);
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace BulkCopyToSqlServer
                                 person.Age = Convert.ToInt32(lstWords[intIndex]);
                                 break;
                             case 5:
-                                DateTime dtDate = new DateTime();
+                                DateTime dtDate;
                                 // The parse result is ignored, so a date not in dd/MM/yyyy
                                 // silently becomes DateTime.MinValue.
                                 DateTime.TryParseExact(lstWords[intIndex], "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out dtDate);
